@@ -15,20 +15,20 @@ internal sealed class FavoritePadlock : MaskableGraphic
     {
         mesh.Clear();
         Color32 outline = new(49, 38, 24, 255);
-        Color32 steel = new(225, 193, 125, 255);
+        Color32 highlight = new(225, 193, 125, 255);
         Color32 brass = new(145, 105, 49, 255);
-        Color32 highlight = new(193, 190, 161, 255);
+        Color32 steel = new(193, 190, 161, 255);
 
         // Later shapes draw on top; each outline is drawn slightly larger before its fill. The
         // arch centred at (8, 14) with radius 5.1 reaches y 19.1, inside the 20 px rect.
         AddArch(mesh, 5.1f, 2.1f, outline);
-        AddArch(mesh, 4.2f, 3f, highlight);
+        AddArch(mesh, 4.2f, 3f, steel);
         AddBar(mesh, 2.9f, 9f, 3f, 5f, outline);
         AddBar(mesh, 10.1f, 9f, 3f, 5f, outline);
-        AddBar(mesh, 3.8f, 10f, 1.2f, 4f, highlight);
-        AddBar(mesh, 11f, 10f, 1.2f, 4f, highlight);
+        AddBar(mesh, 3.8f, 10f, 1.2f, 4f, steel);
+        AddBar(mesh, 11f, 10f, 1.2f, 4f, steel);
         AddBody(mesh, 1f, 0f, 14f, 12f, 2f, outline, outline);
-        AddBody(mesh, 1.8f, .8f, 12.4f, 10.4f, 1.5f, brass, steel);
+        AddBody(mesh, 1.8f, .8f, 12.4f, 10.4f, 1.5f, brass, highlight);
         AddBar(mesh, 3.2f, 9.5f, 9.6f, .65f, new Color32(244, 220, 164, 255));
         AddBar(mesh, 6.8f, 5.7f, 2.4f, 2.4f, outline);
         AddBar(mesh, 7.4f, 3.8f, 1.2f, 2.6f, outline);
