@@ -419,7 +419,7 @@ public sealed class Plugin : BaseUnityPlugin
             int slot = nextRequest;
             nextRequest = (nextRequest + 1) % requests.Length;
             ref TransferRequest request = ref requests[slot];
-            bool blockedStep = false;
+            bool acted = false;
             if (!request.Chest)
             {
                 // Clears stale fields left by a chest that was destroyed.
@@ -428,7 +428,7 @@ public sealed class Plugin : BaseUnityPlugin
                 {
                     Container chest = chests[index++];
                     step++;
-                    blockedStep = true;
+                    acted = true;
                     if (Eligible(chest) && !vanillaOutstanding.Contains(chest))
                     {
                         // An owned chest needs no round trip, so the request starts as answered
@@ -455,7 +455,7 @@ public sealed class Plugin : BaseUnityPlugin
             {
                 skippedTimeout = true;
                 request = default;
-                blockedStep = true;
+                acted = true;
             }
             else if (request.Answered)
             {
@@ -463,7 +463,7 @@ public sealed class Plugin : BaseUnityPlugin
                 if (!request.Granted || !Eligible(chest) || vanillaOutstanding.Contains(chest))
                 {
                     request = default;
-                    blockedStep = true;
+                    acted = true;
                 }
                 else if (chest.IsOwner())
                 {
@@ -490,19 +490,19 @@ public sealed class Plugin : BaseUnityPlugin
                         }
                     }
                     if (request.ItemIndex >= transferItems.Count) request = default;
-                    blockedStep = true;
+                    acted = true;
                 }
                 else if (request.Loaded)
                 {
                     request = default;
-                    blockedStep = true;
+                    acted = true;
                 }
             }
 
             // blocked counts consecutive slots where no branch acted. Once it reaches
             // requests.Length, every slot is waiting on a reply or a deadline, so more passes this
             // frame would only spin.
-            blocked = blockedStep ? 0 : blocked + 1;
+            blocked = acted ? 0 : blocked + 1;
             if (blocked >= requests.Length) break;
         }
         bool pending = false;
