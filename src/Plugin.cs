@@ -73,13 +73,13 @@ internal sealed class FavoritePadlock : MaskableGraphic
 
     private static void AddBar(VertexHelper mesh, float x, float y, float width, float height, Color32 tint)
     {
-        int v = mesh.currentVertCount;
+        int first = mesh.currentVertCount;
         mesh.AddVert(new Vector2(x, y), tint, Vector2.zero);
         mesh.AddVert(new Vector2(x, y + height), tint, Vector2.zero);
         mesh.AddVert(new Vector2(x + width, y + height), tint, Vector2.zero);
         mesh.AddVert(new Vector2(x + width, y), tint, Vector2.zero);
-        mesh.AddTriangle(v, v + 1, v + 2);
-        mesh.AddTriangle(v, v + 2, v + 3);
+        mesh.AddTriangle(first, first + 1, first + 2);
+        mesh.AddTriangle(first, first + 2, first + 3);
     }
 
     /// <summary>
