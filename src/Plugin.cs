@@ -523,9 +523,8 @@ public sealed class Plugin : BaseUnityPlugin
         // outstanding is left alone, so replies still in flight are absorbed rather than passed to
         // the game.
         Array.Clear(requests, 0, requests.Length);
-        bool timeout = timedOut || skippedTimeout;
         if (actor)
-            actor.Message(MessageHud.MessageType.Center, timeout
+            actor.Message(MessageHud.MessageType.Center, timedOut || skippedTimeout
                 ? "Stacked " + moved + " items nearby; some chests timed out. Retry to continue."
                 : moved > 0
                 ? "Stacked " + moved + " items nearby."
